@@ -355,7 +355,7 @@ public sealed class FullPlugin:BaseUnityPlugin
         // cleared last so any remaining hooks fall through.
         UnloadLocalizedTextures();
         Font.textureRebuilt-=OnFontTextureRebuilt;
-        if(harmony!=null)harmony.UnpatchSelf();
+        if(harmony!=null)harmony.UnpatchAll(harmony.Id);
         if(fontBundle!=null)fontBundle.Unload(true);
         ChineseFont=null;
     }

@@ -65,10 +65,12 @@ public static class Program
         Show("13 texture of another size",Describe(game.journal.backgroundTexture));
         Show("14 slideshow and UI image",Describe(game.slideshow.sprite.texture)+", "+Describe(game.controls.sprite.texture));
         Show("14 LoadingInstructions","enabled="+game.instructions.enabled);
-        SceneManager.LoadScene("Mine");Game.Frames(1);
-        SpriteRenderer late=Game.NewSprite("Slideshow","loading_2");Game.Frames(1);
+        SpriteRenderer present=Game.NewSprite("Slideshow","loading_2");SceneManager.LoadScene("Mine");
+        Show("14 renderer present at a scene load",Describe(present.sprite.texture));
+        SpriteRenderer late=Game.NewSprite("Slideshow","loading_3");Game.Frames(1);
         Show("14 renderer made right after a scene load",Describe(late.sprite.texture));
-        late.sprite=Game.EnglishSprite("loading_2");Game.Frames(1);
+        // Past the passes after the load, only the slideshow's own tracking puts the sprite back.
+        Game.Frames(4);late.sprite=Game.EnglishSprite("loading_3");Game.Frames(1);
         Show("14 slideshow set back to English, next frame",Describe(late.sprite.texture));
         UnityEngine.Object.Destroy(late.gameObject);Game.Frames(1);
         Show("14 slideshow renderer destroyed","dropped without error");

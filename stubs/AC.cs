@@ -90,11 +90,11 @@ public class ActionEnd{public int skipAction;}
 public class Action:ScriptableObject
 {
     public ResultAction endAction;public int skipAction;public Action skipActionActual;
-    // A skip goes to its target's index when the list holds the target, else to skipAction.
+    // The skip goes to its target's index when the list holds the target, else to skipAction.
     public ActionEnd End(List<Action> actions)
     {
         ActionEnd end=new ActionEnd{skipAction=skipAction};
-        if(endAction==ResultAction.Skip&&skipActionActual!=null&&actions.Contains(skipActionActual))end.skipAction=actions.IndexOf(skipActionActual);
+        if(skipActionActual!=null&&actions.Contains(skipActionActual))end.skipAction=actions.IndexOf(skipActionActual);
         return end;
     }
 }

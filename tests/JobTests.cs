@@ -152,10 +152,11 @@ public class JobTests
     {
         Assert.True(Localized(Game.slideshow.sprite)&&Localized(Game.controls.sprite));
         Assert.False(Game.instructions.enabled);
-        SceneManager.LoadScene("Mine");Game.Frames(1);
-        SpriteRenderer late=Game.NewSprite("Slideshow","loading_2");Game.Frames(1);
+        SpriteRenderer present=Game.NewSprite("Slideshow","loading_2");SceneManager.LoadScene("Mine");
+        Assert.True(Localized(present.sprite));
+        SpriteRenderer late=Game.NewSprite("Slideshow","loading_3");Game.Frames(1);
         Assert.True(Localized(late.sprite));
-        late.sprite=Game.EnglishSprite("loading_2");Game.Frames(1);
+        Game.Frames(4);late.sprite=Game.EnglishSprite("loading_3");Game.Frames(1);
         Assert.True(Localized(late.sprite));
         UnityEngine.Object.Destroy(late.gameObject);Game.Frames(1);
     }

@@ -52,7 +52,7 @@ public sealed class FullPlugin:BaseUnityPlugin
     private int hiddenControls;
     private sealed class Line
     {
-        public string Id;
+        public string UnitId;
         public string Text;
         public HashSet<string> Sources=new HashSet<string>();
     }
@@ -148,7 +148,7 @@ public sealed class FullPlugin:BaseUnityPlugin
         for(int i=1;i<f.Length;i++)f[i]=Decode(f[i]);
         if(f[0]=="L")
         {
-            Line line=new Line {Id=f[1],Text=f[3]};
+            Line line=new Line {UnitId=f[1],Text=f[3]};
             for(int i=4;i<f.Length;i++)line.Sources.Add(Canon(f[i]));
             // Dictionary.Add throws on a repeated lineID, so a duplicate row fails the whole
             // catalogue load.
@@ -181,7 +181,7 @@ public sealed class FullPlugin:BaseUnityPlugin
         // Text that is already the translation also counts as a hit, so a second pass over
         // translated text is a no-op rather than a mismatch.
         if(source==line.Text||line.Sources.Contains(Canon(source))){translated=line.Text;
-            if(!InSelfTest&&Hits.Add(id)&&Hits.Count<=24)Log.LogInfo("Context translation hit: lineID="+id+"; unit="+line.Id);
+            if(!InSelfTest&&Hits.Add(id)&&Hits.Count<=24)Log.LogInfo("Context translation hit: lineID="+id+"; unit="+line.UnitId);
             return true;
         }
         // Already-Chinese input is not reported, and each id and source pair is warned about at

@@ -170,7 +170,7 @@ public sealed class FullPlugin:BaseUnityPlugin
         }
     }
     // Keeps each distinct non-whitespace character once, for the glyph check at font load.
-    HashSet<char> unique=new HashSet<char>(CatalogCharacters.ToString().ToCharArray());
+    HashSet<char> unique=new HashSet<char>(CatalogCharacters.ToString());
     CatalogCharacters.Length=0;
     foreach(char c in unique)if(!char.IsWhiteSpace(c))CatalogCharacters.Append(c);
     }
@@ -270,7 +270,7 @@ public sealed class FullPlugin:BaseUnityPlugin
     private static bool ContainsChinese(string value)
     {if(value==null)return false;foreach(char c in value)if((c>='\u3400'&&c<='\u9FFF')||(c>='\u3000'&&c<='\u303F'))return true;return false;}
     private static string UiPath(Transform t)
-    {List<string> p=new List<string>();while(t!=null){string n=t.name;if(n.EndsWith("(Clone)"))n=n.Substring(0,n.Length-7);p.Add(n);t=t.parent;}p.Reverse();return String.Join("/",p.ToArray());}
+    {List<string> p=new List<string>();while(t!=null){string n=t.name;if(n.EndsWith("(Clone)"))n=n.Substring(0,n.Length-7);p.Add(n);t=t.parent;}p.Reverse();return String.Join("/",p);}
     private static void TextPrefix(Text __instance,ref string value)
     {if(ChineseFont==null)return;string t;string key=Key("U",UiPath(__instance.transform),value);
         if(Context.TryGetValue(key,out t))value=t;
@@ -684,7 +684,7 @@ public sealed class FullPlugin:BaseUnityPlugin
         LocalizedTextures.Clear();
         TextureLogs.Clear();
     }
-    private System.Collections.IEnumerator Start()
+    private IEnumerator Start()
     {
         if(ChineseFont==null)yield break;
         // Waits up to 600 frames for RuntimeLanguages, then carries on; the check below ends the
